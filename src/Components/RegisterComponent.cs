@@ -365,7 +365,7 @@ public class RegisterComponent : ComponentBase
         builder.OpenRegion(sequence);
         builder.OpenComponent<RadzenText>(0);
         builder.AddComponentParameter(1, "TextStyle", TextStyle.Subtitle2);
-        builder.AddComponentParameter(2, "TagName", TagName.Label);
+        builder.AddComponentParameter(2, "TagName", TagName.Auto);
         builder.AddAttribute(3, "ChildContent", (RenderFragment)(b =>
         {
             if (required)
