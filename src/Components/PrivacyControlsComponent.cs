@@ -37,6 +37,10 @@ public class PrivacyControlsComponent : ComponentBase
     /// </summary>
     private int retentionDays = 30;
     private bool showAuditLog;
+    /// <summary>
+    /// The last export, offered as a download link beside the status message until it is dismissed.
+    /// </summary>
+    private byte[]? exportedData;
     private List<AuditLogEntry> auditEntries = new();
     private List<string> availableFeatures = new() { 
         "notifications", 
@@ -219,8 +223,17 @@ public class PrivacyControlsComponent : ComponentBase
             builder.OpenElement(58, "button");
             builder.AddAttribute(59, "type", "button");
             builder.AddAttribute(60, "class", "btn-close");
-            builder.AddAttribute(61, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { statusMessage = string.Empty; }));
+            builder.AddAttribute(61, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { statusMessage = string.Empty; exportedData = null; }));
             builder.CloseElement();
+            if (exportedData != null)
+            {
+                builder.OpenElement(62, "a");
+                builder.AddAttribute(63, "class", "alert-link ms-2");
+                builder.AddAttribute(64, "href", "data:application/json;base64," + Convert.ToBase64String(exportedData));
+                builder.AddAttribute(65, "download", "my-data.json");
+                builder.AddContent(66, "Download my data (JSON)");
+                builder.CloseElement();
+            }
             builder.CloseElement();
         }
 
@@ -462,13 +475,14 @@ public class PrivacyControlsComponent : ComponentBase
         {
             statusMessage = "Preparing data export...";
             isError = false;
+            exportedData = null;
             
-            // The result is only checked for being present and not empty. Nothing here offers it
-            // for download.
+            // A present, non-empty result is kept and offered through the download link.
             var exportData = await PrivacyService.ExportUserDataAsync("json");
             
             if (exportData != null && exportData.Length > 0)
             {
+                exportedData = exportData;
                 statusMessage = "Data export ready for download";
                 isError = false;
             }

@@ -95,6 +95,15 @@ public partial class RealUserService : IUserService
                 return false;
             }
 
+            var result = await _authApiService.ChangePasswordAsync(
+                new ChangePasswordRequest { CurrentPassword = currentPassword, NewPassword = newPassword },
+                cancellationToken);
+            if (!result.Success)
+            {
+                _logger.LogWarning("Password change failed for user {UserId}: {Error}", currentUser.Id, result.ErrorMessage);
+                return false;
+            }
+
             _logger.LogInformation("Password changed successfully for user {UserId}", currentUser.Id);
             return true;
         }

@@ -1,4 +1,6 @@
+using System.Net;
 using MelnoLia.Auth.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace MelnoLia.Auth.Tests;
@@ -19,5 +21,18 @@ public class UserServiceTests
         var service = new RealUserService(null!, null!, NullLogger<RealUserService>.Instance);
 
         Assert.Equal(expected, service.ValidatePasswordStrength(password));
+    }
+
+    [Fact]
+    public async Task ChangePassword_WeakOrSignedOut_NeverReachesTheServer()
+    {
+        var server = new FakeServer((_, _) => FakeServer.Json(HttpStatusCode.OK, "{}"));
+        using var signedOut = new TestHost(server);
+        using var signedIn = new TestHost(server).SignedInAs("alice");
+
+        Assert.False(await signedOut.Services.GetRequiredService<IUserService>().ChangePasswordAsync("Old!Passw0rd", "N3w!Passw0rd"));
+        Assert.False(await signedIn.Services.GetRequiredService<IUserService>().ChangePasswordAsync("Old!Passw0rd", "weak"));
+        Assert.Empty(server.Requests);
+        Assert.True(await signedIn.Services.GetRequiredService<IUserService>().ChangePasswordAsync("Old!Passw0rd", "N3w!Passw0rd"));
     }
 }

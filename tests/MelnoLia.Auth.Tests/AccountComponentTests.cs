@@ -1,0 +1,97 @@
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using Bunit;
+using MelnoLia.Auth.Components;
+using MelnoLia.Auth.Models;
+
+namespace MelnoLia.Auth.Tests;
+
+public class AccountComponentTests
+{
+    [Fact]
+    public void ChangePassword_FromTheProfileDialog_IsSentToTheServer()
+    {
+        var server = new FakeServer((request, body) =>
+            request.RequestUri!.AbsolutePath == "/api/auth/change-password" && body.Contains("\"currentPassword\":\"Old!Passw0rd\"")
+                ? FakeServer.Json(HttpStatusCode.OK, "{}")
+                : FakeServer.Json(HttpStatusCode.BadRequest, "{\"error\":\"Current password is incorrect\"}"));
+        using var host = new TestHost(server).SignedInAs("alice");
+        var cut = host.Render<UserProfileComponent>();
+
+        void Submit(string current)
+        {
+            cut.WaitForElement("button.btn-warning").Click();
+            cut.FindAll(".modal input[type=password]")[0].Change(current);
+            cut.FindAll(".modal input[type=password]")[1].Change("N3w!Passw0rd");
+            cut.FindAll(".modal input[type=password]")[2].Change("N3w!Passw0rd");
+            cut.Find(".modal form").Submit();
+        }
+
+        Submit("wrong");
+        cut.WaitForAssertion(() => Assert.Contains("Failed to change password", cut.Find(".modal .alert").TextContent));
+        cut.Find(".modal .btn-secondary").Click();
+        Submit("Old!Passw0rd");
+        cut.WaitForAssertion(() => Assert.Contains("Password changed successfully!", cut.Find(".modal .alert").TextContent));
+
+        var sent = server.Requests.Last();
+        Assert.Equal("/api/auth/change-password", sent.Request.RequestUri!.AbsolutePath);
+        Assert.Equal("{\"currentPassword\":\"Old!Passw0rd\",\"newPassword\":\"N3w!Passw0rd\"}", sent.Body);
+    }
+
+    [Fact]
+    public void ExportMyData_OffersTheSignedInUsersJsonForDownload()
+    {
+        using var host = new TestHost(new FakeServer((_, _) => new HttpResponseMessage(HttpStatusCode.NotFound))).SignedInAs("alice");
+        var cut = host.Render<PrivacyControlsComponent>();
+
+        cut.WaitForElement("button.btn-primary").Click();
+
+        var link = cut.WaitForElement("a[download]");
+        Assert.Equal("my-data.json", link.GetAttribute("download"));
+        var href = link.GetAttribute("href")!;
+        Assert.StartsWith("data:application/json;base64,", href);
+        using var export = JsonDocument.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(href.Split(',')[1])));
+        Assert.Equal("alice", export.RootElement.GetProperty("User").GetProperty("Username").GetString());
+        Assert.Equal("Data Export Requested", export.RootElement.GetProperty("AuditLog")[0].GetProperty("Action").GetString());
+
+        cut.Find(".alert .btn-close").Click();
+        Assert.Empty(cut.FindAll("a[download]"));
+    }
+
+    [Fact]
+    public void SecurityKeys_RegisterTestRenameAndRemove()
+    {
+        var username = "keys-" + Guid.NewGuid().ToString("N")[..8];
+        using var host = new TestHost(new FakeServer((_, _) => new HttpResponseMessage(HttpStatusCode.NotFound))).SignedInAs(username);
+        var register = host.JSInterop.Setup<string>("webAuthnRegister", _ => true);
+        var authenticate = host.JSInterop.Setup<string>("webAuthnAuthenticate", _ => true);
+        var cut = host.Render<WebAuthnComponent>();
+        var rawId = Convert.ToBase64String(Guid.NewGuid().ToByteArray());
+
+        cut.WaitForElement("button.btn-success").Click();
+        var createOptions = (WebAuthnCredentialCreateOptions)register.Invocations.Single().Arguments[0]!;
+        register.SetResult(JsonSerializer.Serialize(new
+        {
+            Id = createOptions.Challenge.Split(':')[0] + ":cred",
+            RawId = rawId,
+            Transports = new[] { "internal" }
+        }));
+        cut.WaitForAssertion(() => Assert.Contains("Security key registered successfully!", cut.Markup));
+        Assert.Contains("internal", cut.Find("tbody").TextContent);
+
+        cut.Find("button.btn-primary").Click();
+        var requestOptions = (WebAuthnCredentialRequestOptions)authenticate.Invocations.Single().Arguments[0]!;
+        Assert.Equal(rawId, Assert.Single(requestOptions.AllowCredentials).Id);
+        authenticate.SetResult(JsonSerializer.Serialize(new { Id = requestOptions.Challenge.Split(':')[0] + ":cred", RawId = rawId }));
+        cut.WaitForAssertion(() => Assert.Contains("Authentication successful!", cut.Markup));
+
+        cut.Find("tbody .btn-outline-primary").Click();
+        cut.Find(".modal input").Change("My Key");
+        cut.Find(".modal .btn-primary").Click();
+        cut.WaitForAssertion(() => Assert.Contains("My Key", cut.Find("tbody").TextContent));
+
+        cut.Find("tbody .btn-outline-danger").Click();
+        cut.WaitForAssertion(() => Assert.Contains("No security keys registered.", cut.Markup));
+    }
+}
