@@ -145,6 +145,9 @@ public class LoginComponent : ComponentBase
         // receiver re-renders it after the handler runs.
         builder.AddComponentParameter(125, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { IsAnonymousMode = true; }));
         builder.AddComponentParameter(126, "Text", "Continue as guest");
+        // RadzenLink always renders an href; pointing it at this page keeps the click on the login
+        // form instead of navigating to the base address.
+        builder.AddComponentParameter(129, "Path", Navigation.Uri);
         builder.CloseComponent();
         builder.CloseElement();
     }

@@ -540,7 +540,9 @@ public class UserProfileComponent : ComponentBase
                 passwordIsError = false;
                 // The delay keeps the success message visible for 1.5 seconds before the dialog
                 // closes. isChangingPassword is still true during the wait, so the button stays
-                // disabled.
+                // disabled. The handler renders by itself only at its first await and at its end,
+                // so the message is rendered here before the wait.
+                StateHasChanged();
                 await Task.Delay(1500);
                 showChangePassword = false;
             }
@@ -580,11 +582,19 @@ public class UserProfileComponent : ComponentBase
         [StringLength(100)]
         public string DisplayName { get; set; } = "";
 
-        [EmailAddress]
+        /// <summary>
+        /// The field is optional: an empty value passes, unlike with [EmailAddress]; otherwise one
+        /// '@' with text on both sides is required.
+        /// </summary>
+        [RegularExpression("^[^@]+@[^@]+$", ErrorMessage = "The Email field is not a valid e-mail address.")]
         [StringLength(254)]
         public string Email { get; set; } = "";
 
-        [Phone]
+        /// <summary>
+        /// Optional as well: empty passes, otherwise digits with spaces, dots, dashes, brackets and
+        /// a leading '+'.
+        /// </summary>
+        [RegularExpression(@"^\+?[\s\-\.\(\)]*\d[\d\s\-\.\(\)]*$", ErrorMessage = "The PhoneNumber field is not a valid phone number.")]
         [StringLength(20)]
         public string PhoneNumber { get; set; } = "";
 

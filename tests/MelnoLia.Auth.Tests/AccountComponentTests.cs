@@ -10,6 +10,22 @@ namespace MelnoLia.Auth.Tests;
 public class AccountComponentTests
 {
     [Fact]
+    public void EditProfile_SavesWithTheOptionalFieldsLeftEmpty_AndChecksThemWhenGiven()
+    {
+        using var host = new TestHost(new FakeServer((_, _) => new HttpResponseMessage(HttpStatusCode.NotFound))).SignedInAs("alice");
+        var cut = host.Render<UserProfileComponent>();
+
+        cut.WaitForElement("input[placeholder^='Enter display name']").Change("Alice A.");
+        cut.Find("form").Submit();
+        cut.WaitForAssertion(() => Assert.Contains("Profile updated successfully!", cut.Markup));
+        Assert.Equal("Alice A.", cut.Find("input[placeholder^='Enter display name']").GetAttribute("value"));
+
+        cut.Find("input[placeholder^='Enter phone']").Change("not a phone");
+        cut.Find("form").Submit();
+        cut.WaitForAssertion(() => Assert.Contains("The PhoneNumber field is not a valid phone number.", cut.Markup));
+    }
+
+    [Fact]
     public void ChangePassword_FromTheProfileDialog_IsSentToTheServer()
     {
         var server = new FakeServer((request, body) =>

@@ -76,6 +76,7 @@ internal sealed class FakeServer : HttpMessageHandler
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
+        await Task.Yield(); // answers later, as a network call does
         var body = request.Content == null ? "" : await request.Content.ReadAsStringAsync(cancellationToken);
         Requests.Add((request, body));
         return _respond(request, body);
