@@ -38,7 +38,8 @@ public class PrivacyControlsComponent : ComponentBase
     private int retentionDays = 30;
     private bool showAuditLog;
     /// <summary>
-    /// The last export, offered as a download link beside the status message until it is dismissed.
+    /// The last export, offered as a download link beside the status message until that message is
+    /// dismissed or replaced by a save.
     /// </summary>
     private byte[]? exportedData;
     private List<AuditLogEntry> auditEntries = new();
@@ -398,6 +399,7 @@ public class PrivacyControlsComponent : ComponentBase
             if (updated != null)
             {
                 privacySettings = updated;
+                exportedData = null;
                 statusMessage = "Privacy settings updated successfully";
                 isError = false;
             }

@@ -370,11 +370,11 @@ public partial class SessionManagerComponent : ComponentBase, IDisposable
             var success = await SessionService.TerminateSessionAsync(request);
             if (success)
             {
+                // The list is reloaded only on success, so after a failure the row stays until the
+                // next refresh. It is reloaded before the message is set, since a load clears it.
+                await LoadSessions();
                 statusMessage = "Session terminated successfully";
                 isError = false;
-                // The list is reloaded only on success, so after a failure the row stays until the
-                // next refresh.
-                await LoadSessions();
             }
             else
             {
@@ -405,9 +405,9 @@ public partial class SessionManagerComponent : ComponentBase, IDisposable
                 "Other sessions terminated by user",
                 currentSessionId);
 
+            await LoadSessions();
             statusMessage = $"Terminated {count} other sessions";
             isError = false;
-            await LoadSessions();
         }
         catch (Exception ex)
         {
@@ -429,9 +429,9 @@ public partial class SessionManagerComponent : ComponentBase, IDisposable
             var success = await SessionService.ExtendSessionAsync(sessionId, TimeSpan.FromHours(2));
             if (success)
             {
+                await LoadSessions();
                 statusMessage = "Session extended successfully";
                 isError = false;
-                await LoadSessions();
             }
             else
             {

@@ -71,7 +71,8 @@ public class AccountComponentTests
         Assert.Equal("alice", export.RootElement.GetProperty("User").GetProperty("Username").GetString());
         Assert.Equal("Data Export Requested", export.RootElement.GetProperty("AuditLog")[0].GetProperty("Action").GetString());
 
-        cut.Find(".alert .btn-close").Click();
+        cut.Find("#analytics").Change(true);
+        cut.WaitForAssertion(() => Assert.Contains("Privacy settings updated successfully", cut.Markup));
         Assert.Empty(cut.FindAll("a[download]"));
     }
 
