@@ -20,7 +20,7 @@ public class AccountComponentTests
         cut.WaitForAssertion(() => Assert.Contains("Profile updated successfully!", cut.Markup));
         Assert.Equal("Alice A.", cut.Find("input[placeholder^='Enter display name']").GetAttribute("value"));
 
-        cut.Find("input[placeholder^='Enter phone']").Change("not a phone");
+        cut.Type("input[placeholder^='Enter phone']", "not a phone");
         cut.Find("form").Submit();
         cut.WaitForAssertion(() => Assert.Contains("The PhoneNumber field is not a valid phone number.", cut.Markup));
     }
@@ -38,9 +38,9 @@ public class AccountComponentTests
         void Submit(string current)
         {
             cut.WaitForElement("button.btn-warning").Click();
-            cut.FindAll(".modal input[type=password]")[0].Change(current);
-            cut.FindAll(".modal input[type=password]")[1].Change("N3w!Passw0rd");
-            cut.FindAll(".modal input[type=password]")[2].Change("N3w!Passw0rd");
+            cut.Type(".modal form > div:nth-of-type(1) input", current);
+            cut.Type(".modal form > div:nth-of-type(2) input", "N3w!Passw0rd");
+            cut.Type(".modal form > div:nth-of-type(3) input", "N3w!Passw0rd");
             cut.Find(".modal form").Submit();
         }
 
@@ -71,7 +71,7 @@ public class AccountComponentTests
         Assert.Equal("alice", export.RootElement.GetProperty("User").GetProperty("Username").GetString());
         Assert.Equal("Data Export Requested", export.RootElement.GetProperty("AuditLog")[0].GetProperty("Action").GetString());
 
-        cut.Find("#analytics").Change(true);
+        cut.Type("#analytics", true);
         cut.WaitForAssertion(() => Assert.Contains("Privacy settings updated successfully", cut.Markup));
         Assert.Empty(cut.FindAll("a[download]"));
     }
@@ -104,7 +104,7 @@ public class AccountComponentTests
         cut.WaitForAssertion(() => Assert.Contains("Authentication successful!", cut.Markup));
 
         cut.Find("tbody .btn-outline-primary").Click();
-        cut.Find(".modal input").Change("My Key");
+        cut.Type(".modal input", "My Key");
         cut.Find(".modal .btn-primary").Click();
         cut.WaitForAssertion(() => Assert.Contains("My Key", cut.Find("tbody").TextContent));
 

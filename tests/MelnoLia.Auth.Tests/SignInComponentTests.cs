@@ -32,12 +32,12 @@ public class SignInComponentTests
         cut.Find("form").Submit();
         Assert.Contains("Username is required", cut.Markup);
 
-        cut.Find("input[placeholder='Enter username']").Change("alice");
-        cut.Find("input[placeholder='Enter password']").Change("wrong");
+        cut.Type("input[placeholder='Enter username']", "alice");
+        cut.Type("input[placeholder='Enter password']", "wrong");
         cut.Find("form").Submit();
         cut.WaitForAssertion(() => Assert.Contains("Invalid username or password", cut.Markup));
 
-        cut.Find("input[placeholder='Enter password']").Change("Passw0rd!");
+        cut.Type("input[placeholder='Enter password']", "Passw0rd!");
         cut.Find("form").Submit();
         cut.WaitForAssertion(() => Assert.EndsWith("/profile", host.Services.GetRequiredService<NavigationManager>().Uri));
         Assert.Equal("alice", signedIn!.User!.Username);
@@ -69,14 +69,14 @@ public class SignInComponentTests
         using var host = new TestHost(server);
         var cut = host.Render<RegisterComponent>();
 
-        cut.Find("input[placeholder='Choose a username']").Change("carol");
-        cut.Find("input[placeholder='Create a password']").Change("Passw0rd!");
-        cut.Find("input[placeholder='Confirm your password']").Change("Passw0rd?");
+        cut.Type("input[placeholder='Choose a username']", "carol");
+        cut.Type("input[placeholder='Create a password']", "Passw0rd!");
+        cut.Type("input[placeholder='Confirm your password']", "Passw0rd?");
         cut.Find("form").Submit();
         cut.WaitForAssertion(() => Assert.Contains("Passwords do not match.", cut.Markup));
         Assert.Empty(server.Requests);
 
-        cut.Find("input[placeholder='Confirm your password']").Change("Passw0rd!");
+        cut.Type("input[placeholder='Confirm your password']", "Passw0rd!");
         cut.Find("form").Submit();
         cut.WaitForAssertion(() => Assert.Single(server.Requests));
         var body = server.Requests[0].Body;

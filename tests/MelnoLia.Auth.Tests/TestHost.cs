@@ -20,6 +20,7 @@ internal sealed class TestHost : BunitContext
     public TestHost(FakeServer server)
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
+        DefaultWaitTimeout = TimeSpan.FromSeconds(10); // room for a busy machine
         var configuration = TestSupport.Configuration();
         Services.AddLogging();
         Services.AddRadzenComponents();

@@ -7,6 +7,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.IdentityModel.Tokens;
 using Microsoft.JSInterop;
+using Bunit;
 using MelnoLia.Auth.Services;
 
 namespace MelnoLia.Auth.Tests;
@@ -134,4 +135,28 @@ internal sealed class FixedStateProvider : Microsoft.AspNetCore.Components.Autho
 
     public override Task<Microsoft.AspNetCore.Components.Authorization.AuthenticationState> GetAuthenticationStateAsync() =>
         Task.FromResult(new Microsoft.AspNetCore.Components.Authorization.AuthenticationState(_user));
+}
+
+internal static class RenderedExtensions
+{
+    /// <summary>
+    /// Changes the element's value, finding it again when a render that was still running replaced
+    /// its handler.
+    /// </summary>
+    public static void Type<T>(this IRenderedComponent<T> cut, string selector, object value)
+        where T : Microsoft.AspNetCore.Components.IComponent
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            try
+            {
+                cut.Find(selector).Change(value);
+                return;
+            }
+            catch (Bunit.Rendering.UnknownEventHandlerIdException) when (attempt < 40)
+            {
+                Thread.Sleep(25);
+            }
+        }
+    }
 }
