@@ -310,7 +310,8 @@ public class LoginComponent : ComponentBase
         {
             var result = await AuthService.LoginAsync(
                 loginRequest.Username,
-                loginRequest.Password);
+                loginRequest.Password,
+                loginRequest.RememberMe);
 
             if (result.Success)
             {

@@ -76,6 +76,14 @@ public class PrivacyControlsComponent : ComponentBase
         else
         {
             builder.AddMarkupContent(6, "<div class=\"alert alert-warning\"><i class=\"bi bi-exclamation-triangle\"></i> Privacy settings not available</div>");
+            // A failed load leaves no settings body, whose alert shows messages, so its error is shown here
+            if (isError)
+            {
+                builder.OpenElement(9, "div");
+                builder.AddAttribute(10, "class", "alert alert-danger");
+                builder.AddContent(11, statusMessage);
+                builder.CloseElement();
+            }
         }
 
         builder.CloseElement();
@@ -362,14 +370,18 @@ public class PrivacyControlsComponent : ComponentBase
                 // still renders and saves.
                 privacySettings = user.Privacy ?? new PrivacySettings();
                 
-                // Calculate retention days from expiry date
+                // Calculate retention days from expiry date; no expiry is "Keep indefinitely" (0)
                 if (privacySettings.DataRetentionExpiry.HasValue)
                 {
-                    // TimeSpan.Days truncates, so 2.9 days left gives 2. An expiry already
-                    // reached, or less than a day away, gives 0 or below and resets the value to
-                    // 30.
-                    var daysRemaining = (privacySettings.DataRetentionExpiry.Value - DateTime.UtcNow).Days;
+                    // Part days count as whole days, so a period chosen moments ago still shows
+                    // as chosen. An expiry already reached gives 0 or below and resets the value
+                    // to 30.
+                    var daysRemaining = (int)Math.Ceiling((privacySettings.DataRetentionExpiry.Value - DateTime.UtcNow).TotalDays);
                     retentionDays = daysRemaining > 0 ? daysRemaining : 30;
+                }
+                else
+                {
+                    retentionDays = 0;
                 }
             }
         }
@@ -381,7 +393,7 @@ public class PrivacyControlsComponent : ComponentBase
         finally
         {
             // The finally block clears loading even after an error. The body then shows the
-            // warning, because privacySettings stays null.
+            // warning and the error, because privacySettings stays null.
             isLoading = false;
         }
     }

@@ -316,11 +316,12 @@ public partial class SessionManagerComponent : ComponentBase, IDisposable
 
     private async Task LoadSessions()
     {
-        // Anonymous users get an empty list with no service call and no error; isLoading is not
-        // set in this path.
+        // Anonymous users get an empty list with no service call and no error; the spinner is
+        // cleared, as after a load.
         if (string.IsNullOrEmpty(currentUserId))
         {
             sessions = new List<UserSession>();
+            isLoading = false;
             return;
         }
 

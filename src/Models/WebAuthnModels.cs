@@ -146,13 +146,23 @@ public class WebAuthnRegistrationRequest
 
 /// <summary>
 /// The browser's answer to a registration: Id is "challengeId:credentialId", RawId the credential
-/// id in base64.
+/// id in base64, with the client data and the attestation object.
 /// </summary>
 public class WebAuthnRegistrationResponse
 {
     public string Id { get; set; } = string.Empty;
     public string RawId { get; set; } = string.Empty;
     public string[]? Transports { get; set; }
+
+    /// <summary>
+    /// The client data JSON, base64.
+    /// </summary>
+    public string ClientDataJson { get; set; } = string.Empty;
+
+    /// <summary>
+    /// The CBOR attestation object, base64.
+    /// </summary>
+    public string AttestationObject { get; set; } = string.Empty;
 }
 
 /// <summary>
@@ -166,10 +176,25 @@ public class WebAuthnAuthenticationRequest
 
 /// <summary>
 /// The browser's answer to a sign-in: Id is "challengeId:credentialId", RawId the credential id in
-/// base64.
+/// base64, with the client data, the authenticator data and the signature.
 /// </summary>
 public class WebAuthnAuthenticationResponse
 {
     public string Id { get; set; } = string.Empty;
     public string RawId { get; set; } = string.Empty;
+
+    /// <summary>
+    /// The client data JSON, base64.
+    /// </summary>
+    public string ClientDataJson { get; set; } = string.Empty;
+
+    /// <summary>
+    /// The authenticator data, base64.
+    /// </summary>
+    public string AuthenticatorData { get; set; } = string.Empty;
+
+    /// <summary>
+    /// The signature over the authenticator data and the client data's SHA-256 hash, base64.
+    /// </summary>
+    public string Signature { get; set; } = string.Empty;
 }

@@ -60,11 +60,12 @@ namespace MelnoLia.Auth.Services
                     
                     // Terminate the oldest session to make room
                     var existingSessions = await GetUserSessionsAsync(request.UserId);
-                    // Only sessions at or below the requested level can be evicted. If the user
-                    // has none, nothing is terminated and the new session is still created, so the
-                    // count can go past the limit.
+                    // Only unexpired sessions at or below the requested level can be evicted, as
+                    // only those count towards the limit. If the user has none, nothing is
+                    // terminated and the new session is still created, so the count can go past
+                    // the limit.
                     var oldestSession = existingSessions
-                        .Where(s => s.SecurityLevel <= request.SecurityLevel)
+                        .Where(s => s.SecurityLevel <= request.SecurityLevel && s.ExpiresAt > DateTime.UtcNow)
                         .OrderBy(s => s.LastAccessedAt)
                         .FirstOrDefault();
 
@@ -376,23 +377,26 @@ namespace MelnoLia.Auth.Services
             try
             {
                 // Each session id gets its own list. Activities for unknown or terminated ids are
-                // still stored.
-                if (!_activities.ContainsKey(activity.SessionId))
+                // still stored. The lists are changed and read only under _lockObject.
+                lock (_lockObject)
                 {
-                    _activities[activity.SessionId] = new List<SessionActivity>();
-                }
+                    if (!_activities.ContainsKey(activity.SessionId))
+                    {
+                        _activities[activity.SessionId] = new List<SessionActivity>();
+                    }
 
-                _activities[activity.SessionId].Add(activity);
+                    _activities[activity.SessionId].Add(activity);
 
-                // Keep only last 1000 activities per session to prevent memory issues
-                if (_activities[activity.SessionId].Count > 1000)
-                {
-                    // When a list passes 1000 entries, it is sorted by OccurredAt and only the
-                    // 1000 newest are kept.
-                    _activities[activity.SessionId] = _activities[activity.SessionId]
-                        .OrderByDescending(a => a.OccurredAt)
-                        .Take(1000)
-                        .ToList();
+                    // Keep only last 1000 activities per session to prevent memory issues
+                    if (_activities[activity.SessionId].Count > 1000)
+                    {
+                        // When a list passes 1000 entries, it is sorted by OccurredAt and only the
+                        // 1000 newest are kept.
+                        _activities[activity.SessionId] = _activities[activity.SessionId]
+                            .OrderByDescending(a => a.OccurredAt)
+                            .Take(1000)
+                            .ToList();
+                    }
                 }
 
                 return Task.CompletedTask;
@@ -418,23 +422,26 @@ namespace MelnoLia.Auth.Services
                 ? _activities.Where(kv => kv.Key == sessionId) 
                 : _activities;
 
-            foreach (var sessionActivities in sessionsToSearch)
+            lock (_lockObject)
             {
-                var filteredActivities = sessionActivities.Value.AsEnumerable();
+                foreach (var sessionActivities in sessionsToSearch)
+                {
+                    var filteredActivities = sessionActivities.Value.AsEnumerable();
 
-                if (userId != null)
-                    filteredActivities = filteredActivities.Where(a => a.UserId.Equals(userId, StringComparison.OrdinalIgnoreCase));
+                    if (userId != null)
+                        filteredActivities = filteredActivities.Where(a => a.UserId.Equals(userId, StringComparison.OrdinalIgnoreCase));
 
-                if (from.HasValue)
-                    filteredActivities = filteredActivities.Where(a => a.OccurredAt >= from.Value);
+                    if (from.HasValue)
+                        filteredActivities = filteredActivities.Where(a => a.OccurredAt >= from.Value);
 
-                if (to.HasValue)
-                    filteredActivities = filteredActivities.Where(a => a.OccurredAt <= to.Value);
+                    if (to.HasValue)
+                        filteredActivities = filteredActivities.Where(a => a.OccurredAt <= to.Value);
 
-                if (activityTypes != null && activityTypes.Any())
-                    filteredActivities = filteredActivities.Where(a => activityTypes.Contains(a.ActivityType));
+                    if (activityTypes != null && activityTypes.Any())
+                        filteredActivities = filteredActivities.Where(a => activityTypes.Contains(a.ActivityType));
 
-                activities.AddRange(filteredActivities);
+                    activities.AddRange(filteredActivities);
+                }
             }
 
             // Results from all sessions are merged and sorted newest first.
@@ -447,7 +454,11 @@ namespace MelnoLia.Auth.Services
             {
                 var now = DateTime.UtcNow;
                 var today = now.Date;
-                var allActivities = _activities.Values.SelectMany(a => a).ToList();
+                List<SessionActivity> allActivities;
+                lock (_lockObject)
+                {
+                    allActivities = _activities.Values.SelectMany(a => a).ToList();
+                }
 
                 // The active counts leave out sessions whose expiry has passed, even if they are
                 // still flagged as active.

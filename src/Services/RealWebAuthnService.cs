@@ -1,6 +1,12 @@
 using Microsoft.Extensions.Logging;
 using MelnoLia.Auth.Models;
+using System.Buffers.Binary;
+using System.Buffers.Text;
+using System.Collections.Concurrent;
+using System.Formats.Cbor;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
 
 namespace MelnoLia.Auth.Services;
 
@@ -13,9 +19,12 @@ public class RealWebAuthnService : IWebAuthnService
     private readonly IAuthApiService _authApiService;
     
     // In production, these would be stored in a database
-    private static readonly Dictionary<string, WebAuthnRegistrationChallenge> _registrationChallenges = new();
-    private static readonly Dictionary<string, WebAuthnAuthenticationChallenge> _authenticationChallenges = new();
-    private static readonly Dictionary<string, List<WebAuthnCredential>> _userCredentials = new();
+    private static readonly ConcurrentDictionary<string, WebAuthnRegistrationChallenge> _registrationChallenges = new();
+    private static readonly ConcurrentDictionary<string, WebAuthnAuthenticationChallenge> _authenticationChallenges = new();
+    /// <summary>
+    /// Each user's list is replaced, never changed, when a key is added, so readers may enumerate it.
+    /// </summary>
+    private static readonly ConcurrentDictionary<string, List<WebAuthnCredential>> _userCredentials = new();
 
     public RealWebAuthnService(
         ILogger<RealWebAuthnService> logger,
@@ -126,7 +135,7 @@ public class RealWebAuthnService : IWebAuthnService
 
             if (challenge.ExpiresAt < DateTime.UtcNow)
             {
-                _registrationChallenges.Remove(challengeId);
+                _registrationChallenges.TryRemove(challengeId, out _);
                 return Task.FromResult(AuthenticationResult.CreateFailure("Challenge expired"));
             }
 
@@ -139,35 +148,44 @@ public class RealWebAuthnService : IWebAuthnService
             // Mark challenge as used
             challenge.IsUsed = true;
 
+            // The browser must have answered this challenge for this relying party, and the key
+            // is the one the authenticator attested
+            var clientDataJson = Convert.FromBase64String(response.ClientDataJson);
+            var attested = IsClientDataValid(clientDataJson, "webauthn.create", challenge.Challenge, challenge.RelyingPartyId)
+                ? ReadAttestation(Convert.FromBase64String(response.AttestationObject), SHA256.HashData(clientDataJson), challenge.RelyingPartyId)
+                : null;
+            if (attested == null || !attested.Value.CredentialId.AsSpan().SequenceEqual(Convert.FromBase64String(response.RawId)))
+            {
+                return Task.FromResult(AuthenticationResult.CreateFailure("Invalid attestation"));
+            }
+            var (format, authenticatorData, credentialId, publicKey) = attested.Value;
+
             // Create the credential
             var credential = new WebAuthnCredential
             {
                 Id = Guid.NewGuid().ToString(),
                 UserId = username,
-                CredentialId = Convert.FromBase64String(response.RawId),
-                PublicKey = GeneratePublicKey(), // In real implementation, this would be extracted from attestation
+                CredentialId = credentialId,
+                PublicKey = publicKey,
                 UserHandle = System.Text.Encoding.UTF8.GetBytes(username),
-                SignatureCounter = 0,
+                SignatureCounter = BinaryPrimitives.ReadUInt32BigEndian(authenticatorData.AsSpan(33, 4)),
                 CredType = "public-key",
                 RegDate = DateTime.UtcNow,
-                AaGuid = Guid.NewGuid(), // Would be extracted from attestation in real implementation
+                AaGuid = new Guid(authenticatorData.AsSpan(37, 16), bigEndian: true),
                 NickName = $"Security Key {DateTime.Now:yyyy-MM-dd}",
-                IsBackupEligible = false,
-                IsBackedUp = false,
-                AttestationFormat = "none", // Simplified for demo
+                IsBackupEligible = (authenticatorData[32] & 0x08) != 0,
+                IsBackedUp = (authenticatorData[32] & 0x10) != 0,
+                AttestationFormat = format,
                 Transport = string.Join(",", response.Transports ?? new[] { "usb" }),
                 IsActive = true
             };
 
             // Store the credential
-            if (!_userCredentials.ContainsKey(username))
-            {
-                _userCredentials[username] = new List<WebAuthnCredential>();
-            }
-            _userCredentials[username].Add(credential);
+            _userCredentials.AddOrUpdate(username, _ => new List<WebAuthnCredential> { credential },
+                (_, credentials) => new List<WebAuthnCredential>(credentials) { credential });
             
             // Remove used challenge
-            _registrationChallenges.Remove(challengeId);
+            _registrationChallenges.TryRemove(challengeId, out _);
 
             _logger.LogInformation("WebAuthn credential registered successfully for user: {Username}", username);
 
@@ -270,7 +288,7 @@ public class RealWebAuthnService : IWebAuthnService
 
             if (challenge.ExpiresAt < DateTime.UtcNow)
             {
-                _authenticationChallenges.Remove(challengeId);
+                _authenticationChallenges.TryRemove(challengeId, out _);
                 return AuthenticationResult.CreateFailure("Challenge expired");
             }
 
@@ -286,14 +304,23 @@ public class RealWebAuthnService : IWebAuthnService
                 return AuthenticationResult.CreateFailure("Invalid credential");
             }
 
-            // In a real implementation, we would verify the signature here
-            // For demo purposes, we'll assume the signature is valid
-            
+            // The browser must have answered this challenge, and the stored key must have signed
+            // the authenticator data and the client data
+            var clientDataJson = Convert.FromBase64String(response.ClientDataJson);
+            var authenticatorData = Convert.FromBase64String(response.AuthenticatorData);
+            if (!IsClientDataValid(clientDataJson, "webauthn.get", challenge.Challenge, challenge.RelyingPartyId)
+                || !IsAuthenticatorDataValid(authenticatorData, challenge.RelyingPartyId)
+                || !VerifySignature(ReadCoseKey(credential.PublicKey), [.. authenticatorData, .. SHA256.HashData(clientDataJson)],
+                    Convert.FromBase64String(response.Signature)))
+            {
+                return AuthenticationResult.CreateFailure("Invalid signature");
+            }
+
             // Update signature counter
-            credential.SignatureCounter++;
+            credential.SignatureCounter = BinaryPrimitives.ReadUInt32BigEndian(authenticatorData.AsSpan(33, 4));
 
             // Remove used challenge
-            _authenticationChallenges.Remove(challengeId);
+            _authenticationChallenges.TryRemove(challengeId, out _);
 
             _logger.LogInformation("WebAuthn authentication successful for user: {Username}", challenge.UserId);
 
@@ -404,14 +431,152 @@ public class RealWebAuthnService : IWebAuthnService
         return challenge;
     }
 
-    private static byte[] GeneratePublicKey()
+    /// <summary>
+    /// Client data must be of the ceremony's type, carry the stored challenge and come from an
+    /// origin on the relying party's host.
+    /// </summary>
+    private static bool IsClientDataValid(byte[] clientDataJson, string type, byte[] challenge, string relyingPartyId)
     {
-        // In a real implementation, this would be extracted from the attestation
-        // For demo purposes, we'll generate a mock public key
-        var publicKey = new byte[65]; // Typical uncompressed P-256 public key
-        RandomNumberGenerator.Fill(publicKey);
-        publicKey[0] = 0x04; // Uncompressed point indicator
-        return publicKey;
+        using var clientData = JsonDocument.Parse(clientDataJson);
+        var root = clientData.RootElement;
+        return root.GetProperty("type").GetString() == type
+            && root.GetProperty("challenge").GetString() == Base64Url.EncodeToString(challenge)
+            && Uri.TryCreate(root.GetProperty("origin").GetString(), UriKind.Absolute, out var origin)
+            && origin.Host == relyingPartyId;
+    }
+
+    /// <summary>
+    /// Authenticator data must be for the relying party and show that the user was present.
+    /// </summary>
+    private static bool IsAuthenticatorDataValid(byte[] authenticatorData, string relyingPartyId) =>
+        authenticatorData.Length >= 37
+        && authenticatorData.AsSpan(0, 32).SequenceEqual(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(relyingPartyId)))
+        && (authenticatorData[32] & 0x01) != 0;
+
+    /// <summary>
+    /// Reads an attestation object and gives its format, its authenticator data and the attested
+    /// credential id and COSE public key, or null when the authenticator data or the statement
+    /// does not verify. "packed" and "fido-u2f" statements are verified; "none" has nothing to
+    /// verify, and the statements of other formats are not read, so they count as "none".
+    /// </summary>
+    private static (string Format, byte[] AuthenticatorData, byte[] CredentialId, byte[] PublicKey)? ReadAttestation(
+        byte[] attestationObject, byte[] clientDataHash, string relyingPartyId)
+    {
+        var reader = new CborReader(attestationObject);
+        string format = "";
+        byte[] authenticatorData = Array.Empty<byte>();
+        var statement = new Dictionary<string, object>();
+        var count = reader.ReadStartMap();
+        for (var i = 0; i < count; i++)
+        {
+            switch (reader.ReadTextString())
+            {
+                case "fmt": format = reader.ReadTextString(); break;
+                case "authData": authenticatorData = reader.ReadByteString(); break;
+                case "attStmt":
+                    var entries = reader.ReadStartMap();
+                    for (var j = 0; j < entries; j++)
+                    {
+                        var name = reader.ReadTextString();
+                        statement[name] = name == "alg" ? reader.ReadInt64() : name == "x5c" ? ReadByteStrings(reader) : (object)reader.ReadByteString();
+                    }
+                    reader.ReadEndMap();
+                    break;
+                default: reader.SkipValue(); break;
+            }
+        }
+
+        // Attested credential data (flag 0x40): AAGUID, id length, id, then the COSE key
+        if (!IsAuthenticatorDataValid(authenticatorData, relyingPartyId) || (authenticatorData[32] & 0x40) == 0)
+        {
+            return null;
+        }
+        var idLength = BinaryPrimitives.ReadUInt16BigEndian(authenticatorData.AsSpan(53, 2));
+        var credentialId = authenticatorData.AsSpan(55, idLength).ToArray();
+        var publicKey = new CborReader(authenticatorData.AsMemory(55 + idLength), allowMultipleRootLevelValues: true)
+            .ReadEncodedValue().ToArray();
+        var key = ReadCoseKey(publicKey);
+
+        byte[] signedData = [.. authenticatorData, .. clientDataHash];
+        var signature = statement.GetValueOrDefault("sig") as byte[] ?? Array.Empty<byte>();
+        var certificate = (statement.GetValueOrDefault("x5c") as List<byte[]>)?.FirstOrDefault();
+        var verified = format switch
+        {
+            "packed" when certificate != null => VerifyWithCertificate(certificate, signedData, signature),
+            "packed" => Equals(statement.GetValueOrDefault("alg"), key.GetValueOrDefault(3)) && VerifySignature(key, signedData, signature),
+            "fido-u2f" => certificate != null && VerifyWithCertificate(certificate,
+                [0x00, .. authenticatorData.AsSpan(0, 32), .. clientDataHash, .. credentialId, 0x04, .. (byte[])key[-2], .. (byte[])key[-3]],
+                signature),
+            _ => true
+        };
+        return verified ? (format, authenticatorData, credentialId, publicKey) : null;
+    }
+
+    private static List<byte[]> ReadByteStrings(CborReader reader)
+    {
+        var items = new List<byte[]>();
+        var count = reader.ReadStartArray();
+        for (var i = 0; i < count; i++)
+        {
+            items.Add(reader.ReadByteString());
+        }
+        reader.ReadEndArray();
+        return items;
+    }
+
+    /// <summary>
+    /// The parameters of a COSE key by label: 3 is the algorithm, and -1/-2/-3 the curve and
+    /// point (EC2) or -1/-2 the modulus and exponent (RSA).
+    /// </summary>
+    private static Dictionary<long, object> ReadCoseKey(byte[] coseKey)
+    {
+        var reader = new CborReader(coseKey);
+        var parameters = new Dictionary<long, object>();
+        var count = reader.ReadStartMap();
+        for (var i = 0; i < count; i++)
+        {
+            var label = reader.ReadInt64();
+            parameters[label] = reader.PeekState() == CborReaderState.ByteString ? reader.ReadByteString() : reader.ReadInt64();
+        }
+        return parameters;
+    }
+
+    /// <summary>
+    /// Verifies an ES256 or RS256 signature, the two algorithms offered at registration.
+    /// </summary>
+    private static bool VerifySignature(Dictionary<long, object> key, byte[] data, byte[] signature)
+    {
+        switch (key.GetValueOrDefault(3))
+        {
+            case -7L:
+            {
+                using var ecdsa = ECDsa.Create(new ECParameters
+                {
+                    Curve = ECCurve.NamedCurves.nistP256,
+                    Q = new ECPoint { X = (byte[])key[-2], Y = (byte[])key[-3] }
+                });
+                return ecdsa.VerifyData(data, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+            }
+            case -257L:
+            {
+                using var rsa = RSA.Create(new RSAParameters { Modulus = (byte[])key[-1], Exponent = (byte[])key[-2] });
+                return rsa.VerifyData(data, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            }
+            default:
+                return false;
+        }
+    }
+
+    private static bool VerifyWithCertificate(byte[] certificate, byte[] data, byte[] signature)
+    {
+        using var attestationCertificate = X509CertificateLoader.LoadCertificate(certificate);
+        using var ecdsa = attestationCertificate.GetECDsaPublicKey();
+        if (ecdsa != null)
+        {
+            return ecdsa.VerifyData(data, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+        }
+        using var rsa = attestationCertificate.GetRSAPublicKey();
+        return rsa != null && rsa.VerifyData(data, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
     }
 
     private Task<WebAuthnCredential?> GetCredentialByRawIdAsync(byte[] credentialId)

@@ -2,7 +2,8 @@
 // RealWebAuthnService builds. Served to hosts as _content/MelnoLia.Auth/webauthn.js.
 // The options carry binary values in base64 and the challenge as "challengeId:base64"; each
 // function answers with the JSON that WebAuthnComponent reads, whose Id is
-// "challengeId:credentialId" and RawId the credential id in base64, or "cancelled".
+// "challengeId:credentialId", RawId the credential id in base64, and the response's client data,
+// attestation object, authenticator data and signature in base64; or "cancelled".
 (function () {
     function fromBase64(text) {
         return Uint8Array.from(atob(text), c => c.charCodeAt(0));
@@ -57,7 +58,9 @@
         return JSON.stringify({
             Id: challenge.id + ':' + credential.id,
             RawId: toBase64(credential.rawId),
-            Transports: credential.response.getTransports ? credential.response.getTransports() : null
+            Transports: credential.response.getTransports ? credential.response.getTransports() : null,
+            ClientDataJson: toBase64(credential.response.clientDataJSON),
+            AttestationObject: toBase64(credential.response.attestationObject)
         });
     });
 
@@ -77,7 +80,10 @@
         }
         return JSON.stringify({
             Id: challenge.id + ':' + assertion.id,
-            RawId: toBase64(assertion.rawId)
+            RawId: toBase64(assertion.rawId),
+            ClientDataJson: toBase64(assertion.response.clientDataJSON),
+            AuthenticatorData: toBase64(assertion.response.authenticatorData),
+            Signature: toBase64(assertion.response.signature)
         });
     });
 })();

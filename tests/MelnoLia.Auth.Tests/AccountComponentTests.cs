@@ -4,6 +4,8 @@ using System.Text.Json;
 using Bunit;
 using MelnoLia.Auth.Components;
 using MelnoLia.Auth.Models;
+using MelnoLia.Auth.Services;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace MelnoLia.Auth.Tests;
 
@@ -82,26 +84,27 @@ public class AccountComponentTests
         var username = "keys-" + Guid.NewGuid().ToString("N")[..8];
         using var host = new TestHost(new FakeServer((_, _) => new HttpResponseMessage(HttpStatusCode.NotFound))).SignedInAs(username);
         var register = host.JSInterop.Setup<string>("webAuthnRegister", _ => true);
-        var authenticate = host.JSInterop.Setup<string>("webAuthnAuthenticate", _ => true);
         var cut = host.Render<WebAuthnComponent>();
-        var rawId = Convert.ToBase64String(Guid.NewGuid().ToByteArray());
+        var key = new TestAuthenticator();
 
         cut.WaitForElement("button.btn-success").Click();
-        var createOptions = (WebAuthnCredentialCreateOptions)register.Invocations.Single().Arguments[0]!;
-        register.SetResult(JsonSerializer.Serialize(new
-        {
-            Id = createOptions.Challenge.Split(':')[0] + ":cred",
-            RawId = rawId,
-            Transports = new[] { "internal" }
-        }));
+        register.SetResult(key.Register((WebAuthnCredentialCreateOptions)register.Invocations.Single().Arguments[0]!));
         cut.WaitForAssertion(() => Assert.Contains("Security key registered successfully!", cut.Markup));
         Assert.Contains("internal", cut.Find("tbody").TextContent);
+        var stored = Assert.Single(host.Services.GetRequiredService<IWebAuthnService>().GetUserCredentialsAsync(username).Result);
+        Assert.Equal(key.CoseKey, stored.PublicKey);
+        Assert.Equal("packed", stored.AttestationFormat);
 
-        cut.Find("button.btn-primary").Click();
-        var requestOptions = (WebAuthnCredentialRequestOptions)authenticate.Invocations.Single().Arguments[0]!;
-        Assert.Equal(rawId, Assert.Single(requestOptions.AllowCredentials).Id);
-        authenticate.SetResult(JsonSerializer.Serialize(new { Id = requestOptions.Challenge.Split(':')[0] + ":cred", RawId = rawId }));
-        cut.WaitForAssertion(() => Assert.Contains("Authentication successful!", cut.Markup));
+        // A test sign-in passes with the registered key's signature only
+        foreach (var (signer, message) in new[] { (new TestAuthenticator(), "Invalid signature"), (key, "Authentication successful!") })
+        {
+            var authenticate = host.JSInterop.Setup<string>("webAuthnAuthenticate", _ => true);
+            cut.Find("button.btn-primary").Click();
+            var requestOptions = (WebAuthnCredentialRequestOptions)authenticate.Invocations.Last().Arguments[0]!;
+            Assert.Equal(Convert.ToBase64String(key.CredentialId), Assert.Single(requestOptions.AllowCredentials).Id);
+            authenticate.SetResult(key.Authenticate(requestOptions, signer));
+            cut.WaitForAssertion(() => Assert.Contains(message, cut.Markup));
+        }
 
         cut.Find("tbody .btn-outline-primary").Click();
         cut.Type(".modal input", "My Key");

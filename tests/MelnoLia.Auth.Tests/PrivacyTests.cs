@@ -16,6 +16,7 @@ public class PrivacyTests
     {
         using var host = Host().SignedInAs("alice");
         var cut = host.Render<PrivacyControlsComponent>();
+        Assert.Equal("0", cut.WaitForElement("select").GetAttribute("value")); // no expiry: keep indefinitely
 
         cut.WaitForElement("#analytics").Change(true);
         cut.WaitForAssertion(() => Assert.Contains("Privacy settings updated successfully", cut.Markup));

@@ -68,6 +68,14 @@ public class SessionServiceTests
         Assert.Equal("Concurrent session limit exceeded - terminated oldest session", second.TerminationReason);
         Assert.True(await _service.HasExceededConcurrentSessionLimitAsync(userId, SessionSecurityLevel.Administrator));
         Assert.False(await _service.HasExceededConcurrentSessionLimitAsync(userId, SessionSecurityLevel.Normal));
+
+        // An expired session not yet marked inactive is not the one evicted
+        var stale = await Create(userId = NewUser(), SessionSecurityLevel.Administrator, timeout: TimeSpan.FromMilliseconds(-1));
+        var live = await Create(userId, SessionSecurityLevel.Administrator);
+        await Create(userId, SessionSecurityLevel.Administrator);
+        await Create(userId, SessionSecurityLevel.Administrator);
+        Assert.True(stale.IsActive);
+        Assert.False(live.IsActive);
     }
 
     [Fact]

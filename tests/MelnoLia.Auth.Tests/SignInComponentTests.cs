@@ -23,7 +23,8 @@ public class SignInComponentTests
     [Fact]
     public void SignIn_ShowsFormAndServerErrors_ThenStoresTheTokensAndReturns()
     {
-        using var host = new TestHost(IdentityServer());
+        var server = IdentityServer();
+        using var host = new TestHost(server);
         AuthenticationResult? signedIn = null;
         var cut = host.Render<LoginComponent>(p => p
             .Add(c => c.ReturnUrl, "/profile")
@@ -38,8 +39,10 @@ public class SignInComponentTests
         cut.WaitForAssertion(() => Assert.Contains("Invalid username or password", cut.Markup));
 
         cut.Type("input[placeholder='Enter password']", "Passw0rd!");
+        cut.Find(".rz-chkbox").Click(); // remember me
         cut.Find("form").Submit();
         cut.WaitForAssertion(() => Assert.EndsWith("/profile", host.Services.GetRequiredService<NavigationManager>().Uri));
+        Assert.Contains("\"rememberMe\":true", server.Requests.Last().Body);
         Assert.Equal("alice", signedIn!.User!.Username);
         Assert.Equal(signedIn.AccessToken, host.Browser.LocalStorage["melnolia_auth_access_token"]);
         Assert.Equal("refresh-1", host.Browser.LocalStorage["melnolia_auth_refresh_token"]);

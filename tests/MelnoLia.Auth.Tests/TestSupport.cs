@@ -160,3 +160,95 @@ internal static class RenderedExtensions
         }
     }
 }
+
+/// <summary>
+/// A software security key for localhost: a P-256 key that answers the service's options as the
+/// browser script does, with "packed" self attestation and ES256 signatures.
+/// </summary>
+internal sealed class TestAuthenticator
+{
+    private readonly System.Security.Cryptography.ECDsa _key =
+        System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+    private uint _counter;
+
+    public byte[] CredentialId { get; } = Guid.NewGuid().ToByteArray();
+
+    /// <summary>
+    /// The public key in COSE form, as the attestation carries it.
+    /// </summary>
+    public byte[] CoseKey
+    {
+        get
+        {
+            var point = _key.ExportParameters(false).Q;
+            var writer = new System.Formats.Cbor.CborWriter();
+            writer.WriteStartMap(5);
+            writer.WriteInt32(1); writer.WriteInt32(2);   // kty: EC2
+            writer.WriteInt32(3); writer.WriteInt32(-7);  // alg: ES256
+            writer.WriteInt32(-1); writer.WriteInt32(1);  // crv: P-256
+            writer.WriteInt32(-2); writer.WriteByteString(point.X);
+            writer.WriteInt32(-3); writer.WriteByteString(point.Y);
+            writer.WriteEndMap();
+            return writer.Encode();
+        }
+    }
+
+    public string Register(Models.WebAuthnCredentialCreateOptions options)
+    {
+        var (challengeId, clientData) = ClientData("webauthn.create", options.Challenge);
+        byte[] authenticatorData = [.. AuthenticatorData(0x41), .. new byte[16],
+            (byte)(CredentialId.Length >> 8), (byte)CredentialId.Length, .. CredentialId, .. CoseKey];
+        var writer = new System.Formats.Cbor.CborWriter();
+        writer.WriteStartMap(3);
+        writer.WriteTextString("fmt"); writer.WriteTextString("packed");
+        writer.WriteTextString("attStmt");
+        writer.WriteStartMap(2);
+        writer.WriteTextString("alg"); writer.WriteInt32(-7);
+        writer.WriteTextString("sig"); writer.WriteByteString(Sign(_key, authenticatorData, clientData));
+        writer.WriteEndMap();
+        writer.WriteTextString("authData"); writer.WriteByteString(authenticatorData);
+        writer.WriteEndMap();
+        return JsonSerializer.Serialize(new
+        {
+            Id = challengeId + ":cred", RawId = Convert.ToBase64String(CredentialId), Transports = new[] { "internal" },
+            ClientDataJson = Convert.ToBase64String(clientData), AttestationObject = Convert.ToBase64String(writer.Encode())
+        });
+    }
+
+    /// <summary>
+    /// An assertion for the options, signed by this key or by the signer given.
+    /// </summary>
+    public string Authenticate(Models.WebAuthnCredentialRequestOptions options, TestAuthenticator? signer = null)
+    {
+        var (challengeId, clientData) = ClientData("webauthn.get", options.Challenge);
+        var authenticatorData = AuthenticatorData(0x01);
+        return JsonSerializer.Serialize(new
+        {
+            Id = challengeId + ":cred", RawId = Convert.ToBase64String(CredentialId),
+            ClientDataJson = Convert.ToBase64String(clientData), AuthenticatorData = Convert.ToBase64String(authenticatorData),
+            Signature = Convert.ToBase64String(Sign((signer ?? this)._key, authenticatorData, clientData))
+        });
+    }
+
+    private byte[] AuthenticatorData(byte flags)
+    {
+        var counter = ++_counter;
+        return [.. System.Security.Cryptography.SHA256.HashData("localhost"u8), flags,
+            (byte)(counter >> 24), (byte)(counter >> 16), (byte)(counter >> 8), (byte)counter];
+    }
+
+    private static byte[] Sign(System.Security.Cryptography.ECDsa key, byte[] authenticatorData, byte[] clientData) =>
+        key.SignData([.. authenticatorData, .. System.Security.Cryptography.SHA256.HashData(clientData)],
+            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.DSASignatureFormat.Rfc3279DerSequence);
+
+    private static (string ChallengeId, byte[] ClientData) ClientData(string type, string challenge)
+    {
+        var parts = challenge.Split(':');
+        return (parts[0], JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            type,
+            challenge = System.Buffers.Text.Base64Url.EncodeToString(Convert.FromBase64String(parts[1])),
+            origin = "http://localhost:5000"
+        }));
+    }
+}
