@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components.Authorization;
@@ -294,9 +295,9 @@ public class RealAuthenticationService : IAuthenticationService
 
         return new SilverUser
         {
-            Id = authState.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value ?? "",
+            Id = authState.User.FindFirst(ClaimTypes.NameIdentifier)?.Value ?? "",
             Username = user.Name ?? "",
-            Email = authState.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress")?.Value,
+            Email = authState.User.FindFirst(ClaimTypes.Email)?.Value,
             IsAnonymous = bool.Parse(authState.User.FindFirst("isAnonymous")?.Value ?? "false")
         };
     }
@@ -319,7 +320,7 @@ public class RealAuthenticationService : IAuthenticationService
         // Only the full role URI is matched; short "role" claims are not returned here even if
         // IsInRole uses them.
         return authState.User.Claims
-            .Where(c => c.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role")
+            .Where(c => c.Type == ClaimTypes.Role)
             .Select(c => c.Value)
             .ToList();
     }
