@@ -137,7 +137,7 @@ public class PrivacyControlsComponent : ComponentBase
         builder.AddAttribute(11, "class", "form-select");
         // The value is set from retentionDays. A stored day count that matches no option, for
         // example 12, leaves the select showing none of the listed choices.
-        builder.AddAttribute(12, "value", (object)retentionDays);
+        builder.AddAttribute(12, "value", retentionDays);
         builder.AddAttribute(13, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, async e =>
         {
             // A missing value falls back to 30. A non-numeric value makes int.Parse throw before
@@ -517,11 +517,9 @@ public class PrivacyControlsComponent : ComponentBase
     {
         try
         {
-            var entries = await PrivacyService.GetAuditLogAsync();
-            
             // The entries are stored before the modal is shown, so the table renders with the
             // newly loaded list.
-            auditEntries = entries;
+            auditEntries = await PrivacyService.GetAuditLogAsync();
             showAuditLog = true;
         }
         catch (Exception ex)

@@ -69,7 +69,6 @@ namespace MelnoLia.Auth.Services
                         .OrderBy(s => s.LastAccessedAt)
                         .FirstOrDefault();
 
-                    var terminatedSessions = new List<UserSession>();
                     if (oldestSession != null)
                     {
                         await TerminateSessionAsync(new TerminateSessionRequest
@@ -78,7 +77,6 @@ namespace MelnoLia.Auth.Services
                             Reason = "Concurrent session limit exceeded - terminated oldest session",
                             IsForced = true
                         });
-                        terminatedSessions.Add(oldestSession);
                     }
                 }
 
